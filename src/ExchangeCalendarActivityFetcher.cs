@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Finkit.ManicTime.Client.Plugins;
-using Finkit.ManicTime.Client.Wpf.Xaml.Landmarks;
 using Finkit.ManicTime.Common.Servers.Repositories;
 using Finkit.ManicTime.Plugins;
 using Finkit.ManicTime.Plugins.Activities;
@@ -61,15 +60,15 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                 startDateTime - new TimeSpan(1, 0, 0, 0, 0),
                 endDateTime + new TimeSpan(1, 0, 0, 0, 0));
 
-            // Events are sorted by end time, not start time, so a long meeting that ends later is
-            // handled after the shorter ones that end inside it.
+            // Events are sorted by start time, so each one starts no earlier than the one before it
+            // and the activities go forward without overlapping.
             var alteredCalendarEvents = calendarEvents.Select(e =>
                                            {
                                                e.Subject = String.IsNullOrEmpty(e.Subject)
                                                              ? activityTimeline.EmptyActivityName
                                                              : e.Subject;
                                                return new Office365CalendarEvent(e);
-                                           }).OrderBy(e => e.EndTime);
+                                           }).OrderBy(e => e.StartTime);
 
             var timelineGrammar = _timelineEntityFactory.Create<Group>(timeline);
 
@@ -132,8 +131,8 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                     last = newest;
                 }
             }
-            // The activity still held in last is never added here, so the final meeting is not
-            // returned.
+            // The activity still held in last is the final meeting of the range.
+            list.Add(last);
             foreach (var activity in list)
             {
                 yield return activity;

@@ -1,17 +1,17 @@
 using System;
 using ClientPlugins.Timelines.ExchangeCalendar.Wizard;
-using Oblatix.ManicTime.Client.ActivityTimelines;
-using Oblatix.ManicTime.Client.Plugins;
-using Oblatix.ManicTime.Client.Views;
-using Oblatix.ManicTime.Client.Views.DayView;
-using Oblatix.ManicTime.Common;
-using Oblatix.ManicTime.Plugins;
-using Oblatix.ManicTime.Plugins.Activities;
-using Oblatix.ManicTime.Plugins.Timelines;
-using Oblatix.ManicTime.Shared.Plugins;
-using Oblatix.ManicTime.Shared.Plugins.ServiceProviders.Manager;
-using Timeline = Oblatix.ManicTime.Plugins.Timelines.Timeline;
-using TimelineType = Oblatix.ManicTime.Plugins.Timelines.TimelineType;
+using Finkit.ManicTime.Client.ActivityTimelines;
+using Finkit.ManicTime.Client.Plugins;
+using Finkit.ManicTime.Client.Views;
+using Finkit.ManicTime.Client.Views.DayView;
+using Finkit.ManicTime.Common;
+using Finkit.ManicTime.Plugins;
+using Finkit.ManicTime.Plugins.Activities;
+using Finkit.ManicTime.Plugins.Timelines;
+using Finkit.ManicTime.Shared.Plugins;
+using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
+using Timeline = Finkit.ManicTime.Plugins.Timelines.Timeline;
+using TimelineType = Finkit.ManicTime.Plugins.Timelines.TimelineType;
 
 namespace ClientPlugins.Timelines.ExchangeCalendar
 {
@@ -19,7 +19,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
     /// Registers the calendar timeline type, its factories, the source type and its loaders with
     /// the host when the plugin is constructed.
     /// </summary>
-    [Oblatix.ManicTime.Shared.Plugins.PluginAttribute]
+    [Finkit.ManicTime.Shared.Plugins.PluginAttribute]
     public class ExchangeCalendarPlugin
     {
         private const string ExchangeCalendarPluginNameTranslationKey = "ManicTime.Plugin.ExchangeCalendar.Name";

@@ -7,7 +7,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar;
 /// Settings live in the base Properties dictionary under each property's name, so renaming a
 /// property loses values already stored under the old name.
 /// </summary>
-public class ExchangeCalendarTimeline : Timeline
+public class ExchangeCalendarTimeline : ActivityTimeline
 {
     public int Color
     {

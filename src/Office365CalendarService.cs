@@ -104,6 +104,25 @@ public class Office365CalendarService
         return timeZoneSetting;
     }
 
+    public DataAccessApi CreateExchangeClient() => _dataAccessApi;
+
+    /// <summary>
+    /// The events between from and to of the calendars read without a timeline, in local time.
+    /// </summary>
+    public List<Office365CalendarEvent> ReadCalendarEvents(DataAccessApi client, DateTime from, DateTime to)
+    {
+        var calendars = GetSelectedCalendarsWithItems(from, to).ToArrayAsync().AsTask().GetAwaiter().GetResult();
+
+        // Graph gives the times in UTC, as no other zone is asked for.
+        return calendars.SelectMany(x => x.Items).Select(x => new Office365CalendarEvent
+        {
+            Subject = x.Subject,
+            StartTime = DateTime.SpecifyKind(x.Start.DateTime, DateTimeKind.Utc).ToLocalTime(),
+            EndTime = DateTime.SpecifyKind(x.End.DateTime, DateTimeKind.Utc).ToLocalTime(),
+            IsCancelled = x.IsCancelled
+        }).ToList();
+    }
+
     private async Task RefreshTokenIfNeeded(ExchangeCalendarTimeline? timeline, CancellationToken cancellationToken = default)
     {
         var tokenExpiringIn = TimeSpan.FromMinutes(5);

@@ -4,7 +4,6 @@ using Finkit.ManicTime.Client.Views;
 using Finkit.ManicTime.Common;
 using Finkit.ManicTime.Common.Core;
 using Finkit.ManicTime.Common.Localization;
-using Finkit.ManicTime.Common.Resources;
 using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared.Helpers;
 using Finkit.ManicTime.Shared.Logging;
@@ -287,10 +286,10 @@ public class AddExchangeCalendarSourceTimelineViewModel : WizardModel<TimelineEd
             ExchangeCalendarTimeline timeline;
             if (State.EditedTimeline == null)
             {
-                timeline = (ExchangeCalendarTimeline)_timelineFactory.Create("ExchangeCalendar", "ExchangeCalendar");
+                timeline = (ExchangeCalendarTimeline)_timelineFactory.Create(ExchangeCalendarPluginConstants.ExchangeCalendar, ExchangeCalendarPluginConstants.ExchangeCalendar);
                 // A new timeline is created only at save time and is added to the state. An edited
                 // one is updated in place.
-                timeline.SourceTypeName = "ExchangeCalendar";
+                timeline.SourceTypeName = ExchangeCalendarPluginConstants.ExchangeCalendar;
             }
             else
             {
