@@ -59,7 +59,8 @@ switch (command)
                 if (error != null) loaded.SetException(error);
                 else loaded.SetResult(result);
             });
-        Print((await loaded.Task)[timeline].Activities);
+        // The loader logs an error and calls back with none, so the wait is bounded.
+        Print((await loaded.Task.WaitAsync(TimeSpan.FromMinutes(1)))[timeline].Activities);
         break;
     case "fetch":
         Print(sources.ActivityFetchers[key].Enumerate(timeline, int.Parse(Date(1).ToString("yyyyMMdd")),

@@ -4,8 +4,9 @@
 set -euo pipefail
 root="$(cd "$(dirname "$0")/.." && pwd)"
 export GRAPH_BASE_ADDRESS=http://127.0.0.1:5080/v1.0 GRAPH_ACCESS_TOKEN=sample-token
-dotnet build "$root/stubs/GraphStandIn" -nologo -v q > /dev/null
-dotnet build "$root/example" -nologo -v q > /dev/null
+for project in stubs/GraphStandIn example; do
+    out="$(dotnet build "$root/$project" -nologo -v q 2>&1)" || { echo "$out"; exit 1; }
+done
 dotnet "$root/stubs/GraphStandIn/bin/Debug/net10.0/GraphStandIn.dll" \
     "$root/stubs/GraphStandIn/sample-data.json" "$GRAPH_ACCESS_TOKEN" 5080 &
 trap 'kill $!' EXIT
