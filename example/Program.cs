@@ -54,11 +54,7 @@ switch (command)
     case "dayview":
         var loaded = new TaskCompletionSource<Dictionary<Timeline, DayViewLoadResult>>();
         sources.DayViewLoaders[key].BeginLoad(new Dictionary<Timeline, object> { [timeline] = timeline.Timestamp },
-            Date(1), Date(1).AddDays(1), (result, error) =>
-            {
-                if (error != null) loaded.SetException(error);
-                else loaded.SetResult(result);
-            });
+            Date(1), Date(1).AddDays(1), (result, _) => loaded.SetResult(result));
         // The loader logs an error and calls back with none, so the wait is bounded.
         Print((await loaded.Task.WaitAsync(TimeSpan.FromMinutes(1)))[timeline].Activities);
         break;
