@@ -54,9 +54,12 @@ switch (command)
     case "dayview":
         var loaded = new TaskCompletionSource<Dictionary<Timeline, DayViewLoadResult>>();
         sources.DayViewLoaders[key].BeginLoad(new Dictionary<Timeline, object> { [timeline] = timeline.Timestamp },
-            Date(1), Date(1).AddDays(1), (result, _) => loaded.SetResult(result));
-        // The loader logs an error and calls back with none, so the wait is bounded.
-        Print((await loaded.Task.WaitAsync(TimeSpan.FromMinutes(1)))[timeline].Activities);
+            Date(1), Date(1).AddDays(1), (result, error) =>
+            {
+                if (error is null) loaded.SetResult(result);
+                else loaded.SetException(error);
+            });
+        Print((await loaded.Task)[timeline].Activities);
         break;
     case "fetch":
         Print(sources.ActivityFetchers[key].Enumerate(timeline, int.Parse(Date(1).ToString("yyyyMMdd")),

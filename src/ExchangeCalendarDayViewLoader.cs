@@ -46,53 +46,63 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         {
             ThreadHelper.QueueUserWorkItem(() =>
             {
-                var client = _office365CalenderService.CreateExchangeClient();
-
                 var result = new Dictionary<Timeline, DayViewLoadResult>();
-                DayStartShift dayShift = _ipe.GetDayStartShift();
-
-                // Both ends are moved forward by the day start shift. For example, a 4-hour shift
-                // turns midnight to midnight into 04:00 to 04:00.
-                DateTime startDateTime = fromLocalTime.AddSeconds(dayShift.ShiftSecondsInDay);
-                DateTime endDateTime = toLocalTime.AddSeconds(dayShift.ShiftSecondsInDay);
-
-                foreach (var timlineWithTimestamps in timelinesWithTimestamps)
+                try
                 {
-                    var timeline = timlineWithTimestamps.Key;
-                    var activityTimeline = timeline as ActivityTimeline;
-                    // Timelines that are not activity timelines get no entry in the result.
-                    if (activityTimeline == null) continue;
+                    var client = _office365CalenderService.CreateExchangeClient();
 
-                    var timelineGrammar = _timelineEntityFactory.Create<Group>(timeline);
-                    // Meetings are read once for each timeline with the same range, and each read
-                    // is a separate call to the service.
-                    var calendarEvents =
-                            _office365CalenderService.ReadCalendarEvents(client, startDateTime, endDateTime);
+                    DayStartShift dayShift = _ipe.GetDayStartShift();
 
-                    // The array is sized from the count before the loop, and the loop fills
-                    // exactly one slot per event.
-                    var activities = new Activity[calendarEvents.Count];
-                    int i = 0;
-                    foreach (var calendarEvent in calendarEvents)
+                    // Both ends are moved forward by the day start shift. For example, a 4-hour shift
+                    // turns midnight to midnight into 04:00 to 04:00.
+                    DateTime startDateTime = fromLocalTime.AddSeconds(dayShift.ShiftSecondsInDay);
+                    DateTime endDateTime = toLocalTime.AddSeconds(dayShift.ShiftSecondsInDay);
+
+                    foreach (var timlineWithTimestamps in timelinesWithTimestamps)
                     {
-                        // The subject is replaced on the event object itself, so later code sees
-                        // the empty-activity name instead of an empty subject.
-                        if (String.IsNullOrEmpty(calendarEvent.Subject))
-                            calendarEvent.Subject = activityTimeline.EmptyActivityName;
-                        var activity = new Activity
-                        {
-                            StartTime = calendarEvent.StartTime,
-                            EndTime = calendarEvent.EndTime,
-                            DisplayName = calendarEvent.Subject,
-                            Grammar = timelineGrammar
-                        };
-                        // The "(cancelled)" marker is added only in debug mode; otherwise
-                        // cancelled meetings look like ordinary ones.
-                        if (calendarEvent.IsCancelled && Office365Service.DebugMode) activity.DisplayName += "(cancelled)";
-                        activities[i++] = activity;
-                    }
+                        var timeline = timlineWithTimestamps.Key;
+                        var activityTimeline = timeline as ActivityTimeline;
+                        // Timelines that are not activity timelines get no entry in the result.
+                        if (activityTimeline == null) continue;
 
-                    result.Add(timeline, new DayViewLoadResult(activities, new Folder[0], null));
+                        var timelineGrammar = _timelineEntityFactory.Create<Group>(timeline);
+                        // Meetings are read once for each timeline with the same range, and each read
+                        // is a separate call to the service.
+                        var calendarEvents =
+                                _office365CalenderService.ReadCalendarEvents(client, startDateTime, endDateTime);
+
+                        // The array is sized from the count before the loop, and the loop fills
+                        // exactly one slot per event.
+                        var activities = new Activity[calendarEvents.Count];
+                        int i = 0;
+                        foreach (var calendarEvent in calendarEvents)
+                        {
+                            // The subject is replaced on the event object itself, so later code sees
+                            // the empty-activity name instead of an empty subject.
+                            if (String.IsNullOrEmpty(calendarEvent.Subject))
+                                calendarEvent.Subject = activityTimeline.EmptyActivityName;
+                            var activity = new Activity
+                            {
+                                StartTime = calendarEvent.StartTime,
+                                EndTime = calendarEvent.EndTime,
+                                DisplayName = calendarEvent.Subject,
+                                Grammar = timelineGrammar
+                            };
+                            // The "(cancelled)" marker is added only in debug mode; otherwise
+                            // cancelled meetings look like ordinary ones.
+                            if (calendarEvent.IsCancelled && Office365Service.DebugMode) activity.DisplayName += "(cancelled)";
+                            activities[i++] = activity;
+                        }
+
+                        result.Add(timeline, new DayViewLoadResult(activities, new Folder[0], null));
+                    }
+                }
+                catch (Exception ex)
+                {
+                    // A failed read, such as a network error or a rejected token, is reported
+                    // through the callback.
+                    onLoadComplete(null, ex);
+                    return;
                 }
                 // The callback runs on the worker thread, not the caller's thread.
                 onLoadComplete(result, null);

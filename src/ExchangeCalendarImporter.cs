@@ -181,6 +181,11 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                     continue;
                 }
 
+                // A timed event from the padded day before or after the range is skipped, as it
+                // does not overlap from..to.
+                if (!item.IsAllDayEvent && (item.End.ToClockLocalTime() <= from || item.Start.ToClockLocalTime() >= to))
+                    continue;
+
                 Activity a = newActivity();
                 a.SourceId = item.ItemId.Id;
                 a.DisplayName = item.Subject + (String.IsNullOrEmpty(item.Location) == false ? " @" + item.Location : "") + ((item.Categories != null && item.Categories.Length > 0) ? " (" + string.Join(", ", item.Categories) + ")" : "");

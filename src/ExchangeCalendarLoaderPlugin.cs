@@ -51,7 +51,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 			// The method group defers the lookup, so each wizard opening gets its view model from
 			// the locator at that time.
 			sourceTypeRegistry.RegisterAddTimelineViewModelFactory("ManicTime.Plugin.ExchangeCalendar.Name", serviceLocator.GetInstance<AddExchangeCalendarSourceTimelineViewModel>);
-			sourceTypeRegistry.RegisterSourceType(new SourceType("ManicTime.Plugin.ExchangeCalendar.Name", () => ct.GetTranslation("ManicTime.Plugin.ExchangeCalendar.Description"), supportsMultipleSources: true).WithHelpTopic(WebTopics.HelpAddExchangeTimeline).WithIcon32Path("ExchangeCalendar/Resources/exchange-logo-32.png").WithGetDescription(() => translator.GetTranslation("ManicTime.Plugin.ExchangeCalendar.WizardExplanation")));
+			sourceTypeRegistry.RegisterSourceType(new SourceType("ManicTime.Plugin.ExchangeCalendar.Name", () => ct.GetTranslation("ManicTime.Plugin.ExchangeCalendar.Name"), supportsMultipleSources: true).WithHelpTopic(WebTopics.HelpAddExchangeTimeline).WithIcon32Path("ExchangeCalendar/Resources/exchange-logo-32.png").WithGetDescription(() => translator.GetTranslation("ManicTime.Plugin.ExchangeCalendar.WizardExplanation")));
 			sourceTypeRegistry.RegisterActivityFetcher("ManicTime.Plugin.ExchangeCalendar.Name", objectBuilder.Build<ExchangeCalendarActivityFetcher>());
 		}
 	}

@@ -173,8 +173,8 @@ public class AddExchangeCalendarSourceTimelineViewModel : WizardModel<TimelineEd
 
         if (State.EditedTimeline != null)
         {
-            // An empty stored name is displayed as a placeholder. On save, an empty Title falls
-            // back to a default name instead.
+            // An empty stored name is displayed as a placeholder. On save, an empty Title or the
+            // placeholder falls back to a default name instead.
             Title = string.IsNullOrEmpty(State.EditedTimeline.DisplayName) ? Translation.Current["- No title -"] : State.EditedTimeline.DisplayName;
             var source = (ExchangeCalendarTimeline)State.EditedTimeline;
 
@@ -193,9 +193,9 @@ public class AddExchangeCalendarSourceTimelineViewModel : WizardModel<TimelineEd
 
             // When editing, the connection is tested automatically. The manual command stays
             // disabled unless that test fails.
-            TestConnection();
-
             TestConnectionCommand.CanExecute = false;
+
+            TestConnection();
         }
     }
 
@@ -295,7 +295,7 @@ public class AddExchangeCalendarSourceTimelineViewModel : WizardModel<TimelineEd
             {
                 timeline = (ExchangeCalendarTimeline)State.EditedTimeline;
             }
-            timeline.DisplayName = string.IsNullOrEmpty(Title) ? Translation.Current["Exchange calendar timeline name"] : Title;
+            timeline.DisplayName = string.IsNullOrEmpty(Title) || Title == Translation.Current["- No title -"] ? Translation.Current["Exchange calendar timeline name"] : Title;
             // The interval is in seconds. For example, "1800" becomes 30 minutes.
             timeline.UpdateInterval = TimeSpan.FromSeconds(string.IsNullOrEmpty(UpdateInterval) ? 30 : int.Parse(UpdateInterval));
             // Token data under these older property keys is dropped before the current credential
@@ -363,10 +363,11 @@ public class AddExchangeCalendarSourceTimelineViewModel : WizardModel<TimelineEd
     {
         // Cancel only closes the wizard while a connection test is in flight. The token source is
         // cancelled and disposed here, and TestConnection's finally clears the field.
-        if (_cancelTestConnection != null)
+        var cancelTestConnection = _cancelTestConnection;
+        if (cancelTestConnection != null)
         {
-            _cancelTestConnection.Cancel();
-            _cancelTestConnection.Dispose();
+            cancelTestConnection.Cancel();
+            cancelTestConnection.Dispose();
 
             OnCloseRequested(MessageButtons.Cancel);
         }
