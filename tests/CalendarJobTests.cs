@@ -113,13 +113,12 @@ public class CalendarJobTests
     [Fact]
     public async Task RejectedToken_FailsTheCallAndTheDayView()
     {
-        OpenTimeline("another-token");
+        var timeline = OpenTimeline("another-token");
         var error = await Assert.ThrowsAsync<HttpRequestException>(() =>
             _provider.GetRequiredService<Office365CalendarService>().GetCalendarViewModelItems());
 
         Assert.Equal(HttpStatusCode.Unauthorized, error.StatusCode);
 
-        var timeline = OpenTimeline("another-token");
         var failed = new TaskCompletionSource<Exception>();
         Sources.DayViewLoaders[Key].BeginLoad(new Dictionary<Timeline, object> { [timeline] = timeline.Timestamp },
             DateTime.Today, DateTime.Today.AddDays(1), (_, loadError) => failed.SetResult(loadError));
