@@ -22,28 +22,28 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
     {
         private readonly ITimelineEntityFactory _timelineEntityFactory;
         private readonly Office365Credentials _credentials;
-        private readonly Office365CalendarService _office365CalenderService;
+        private readonly Office365CalendarService _office365CalendarService;
         private readonly IPE _ipe;
         private readonly GlobalAppSettings _globalAppSettings;
 
         public ExchangeCalendarActivityFetcher(
             ITimelineEntityFactory timelineEntityFactory,
             Office365Credentials credentials,
-            Office365CalendarService office365CalenderService,
-            IPE iIpe,
+            Office365CalendarService office365CalendarService,
+            IPE ipe,
             GlobalAppSettings globalAppSettings)
         {
             _timelineEntityFactory = timelineEntityFactory; 
             _credentials = credentials;
-            _office365CalenderService = office365CalenderService; 
-            _ipe = iIpe;
+            _office365CalendarService = office365CalendarService; 
+            _ipe = ipe;
             _globalAppSettings = globalAppSettings;
         }
 
         public IEnumerable<Activity> Enumerate(Timeline timeline, int startDate, int endDate, string query,
                                                DefaultNodeBehavior defaultNodeBehavior)
         {
-            var client = _office365CalenderService.CreateExchangeClient();
+            var client = _office365CalendarService.CreateExchangeClient();
 
             DayStartShift dayShift = _ipe.GetDayStartShift();
             DateTime startDateTime = DateTimeAdapters.LocalFromDateAndTime(startDate, dayShift.ShiftSecondsInDay);
@@ -55,7 +55,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 
             // The range is widened by one day on each side, so meetings that start or end just
             // outside the requested days still appear.
-            var calendarEvents = _office365CalenderService.ReadCalendarEvents(
+            var calendarEvents = _office365CalendarService.ReadCalendarEvents(
                 client,
                 startDateTime - new TimeSpan(1, 0, 0, 0, 0),
                 endDateTime + new TimeSpan(1, 0, 0, 0, 0));

@@ -22,21 +22,21 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
     {
         private readonly ITimelineEntityFactory _timelineEntityFactory;
         private readonly Office365Credentials _credentials;
-        private readonly Office365CalendarService _office365CalenderService;
+        private readonly Office365CalendarService _office365CalendarService;
         private readonly IPE _ipe;
         private readonly GlobalAppSettings _globalAppSettings;
 
         public ExchangeCalendarDayViewLoader(
             ITimelineEntityFactory timelineEntityFactory,
             Office365Credentials credentials,
-            Office365CalendarService office365CalenderService,
-            IPE iIpe,
+            Office365CalendarService office365CalendarService,
+            IPE ipe,
             GlobalAppSettings globalAppSettings)
         {
             _timelineEntityFactory = timelineEntityFactory;
             _credentials = credentials;
-            _office365CalenderService = office365CalenderService;
-            _ipe = iIpe;
+            _office365CalendarService = office365CalendarService;
+            _ipe = ipe;
             _globalAppSettings = globalAppSettings;
         }
 
@@ -49,7 +49,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                 var result = new Dictionary<Timeline, DayViewLoadResult>();
                 try
                 {
-                    var client = _office365CalenderService.CreateExchangeClient();
+                    var client = _office365CalendarService.CreateExchangeClient();
 
                     DayStartShift dayShift = _ipe.GetDayStartShift();
 
@@ -58,9 +58,9 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                     DateTime startDateTime = fromLocalTime.AddSeconds(dayShift.ShiftSecondsInDay);
                     DateTime endDateTime = toLocalTime.AddSeconds(dayShift.ShiftSecondsInDay);
 
-                    foreach (var timlineWithTimestamps in timelinesWithTimestamps)
+                    foreach (var timelineWithTimestamp in timelinesWithTimestamps)
                     {
-                        var timeline = timlineWithTimestamps.Key;
+                        var timeline = timelineWithTimestamp.Key;
                         var activityTimeline = timeline as ActivityTimeline;
                         // Timelines that are not activity timelines get no entry in the result.
                         if (activityTimeline == null) continue;
@@ -69,7 +69,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                         // Meetings are read once for each timeline with the same range, and each read
                         // is a separate call to the service.
                         var calendarEvents =
-                                _office365CalenderService.ReadCalendarEvents(client, startDateTime, endDateTime);
+                                _office365CalendarService.ReadCalendarEvents(client, startDateTime, endDateTime);
 
                         // The array is sized from the count before the loop, and the loop fills
                         // exactly one slot per event.

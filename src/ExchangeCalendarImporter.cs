@@ -33,7 +33,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             Func<Activity> getNewActivity,
             DateTime from,
             DateTime to,
-            Office365CalendarService office365CalenderService,
+            Office365CalendarService office365CalendarService,
             Func<string, string> decryptPassword,
             TimeSpan dayStartShift
             )
@@ -54,8 +54,8 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             {
                 // The item query is started before the timezone call and awaited after it, so both
                 // requests can run at the same time. Both block with Result.
-                var calendarItemsTask = office365CalenderService.GetSelectedCalendarsWithItems(from.AddDays(-1), to.AddDays(1), timeline).ToArrayAsync();
-                var timezone = office365CalenderService.GetTimezoneSetting(timeline).Result;
+                var calendarItemsTask = office365CalendarService.GetSelectedCalendarsWithItems(from.AddDays(-1), to.AddDays(1), timeline).ToArrayAsync();
+                var timezone = office365CalendarService.GetTimezoneSetting(timeline).Result;
                 var calendarItemsOrDefault = calendarItemsTask.Result;
 
                 return GetOfficeEvents(

@@ -151,12 +151,12 @@ public class AddExchangeCalendarSourceTimelineViewModel : WizardModel<TimelineEd
     }
 
     public AddExchangeCalendarSourceTimelineViewModel(ITimelineFactory timelineFactory,
-        Office365Credentials credentials, Office365Authentication authentication, Office365CalendarService office365CalenderService)
+        Office365Credentials credentials, Office365Authentication authentication, Office365CalendarService office365CalendarService)
     {
         _timelineFactory = timelineFactory;
         _credentials = credentials;
         _authentication = authentication;
-        _calendarService = office365CalenderService;
+        _calendarService = office365CalendarService;
         Name = Translation.Current["Exchange mailbox timeline name"];
         Title = Translation.Current["Exchange mailbox timeline name"];
         UpdateInterval = "30";
