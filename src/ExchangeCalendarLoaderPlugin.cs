@@ -21,26 +21,24 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 	[Plugin]
 	public class ExchangeCalendarLoaderPlugin
 	{
-		private readonly ITranslator ct;
+		private readonly ITranslator _translator;
 
-		private const string cu = "ManicTime.Plugin.ExchangeCalendar.Name";
+		private const string ExchangeCalendarPluginNameTranslationKey = "ManicTime.Plugin.ExchangeCalendar.Name";
 
 		public ExchangeCalendarLoaderPlugin(IServiceLocator serviceLocator, ITranslator translator, ITimelineTypeRegistry timelineTypeRegistry, ISourceTypeRegistry sourceTypeRegistry, IObjectBuilder objectBuilder, PluginContext pluginContext, IServiceRegistry serviceRegistry)
 		{
-			TimelineType timelineType = default(TimelineType);
-			ExchangeCalendarDayViewLoader exchangeCalendarDayViewLoader = default(ExchangeCalendarDayViewLoader);
 			// The three Office 365 services are registered before anything is built, so
 			// objectBuilder can resolve them for the day-view loader and the activity fetcher
 			// built below.
 			serviceRegistry.RegisterInstance<Office365Authentication>();
 			serviceRegistry.RegisterInstance<Office365Credentials>();
 			serviceRegistry.RegisterInstance<Office365CalendarService>();
-			ct = translator;
-			exchangeCalendarDayViewLoader = objectBuilder.Build<ExchangeCalendarDayViewLoader>();
+			_translator = translator;
+			ExchangeCalendarDayViewLoader exchangeCalendarDayViewLoader = objectBuilder.Build<ExchangeCalendarDayViewLoader>();
 			// The type key is the same literal used as the registry key in every call below and as
 			// the source type key, and the timeline, entity, loader, wizard and fetcher are all
 			// matched by it. Changing one copy splits the plugin apart.
-			timelineType = new TimelineType(pluginContext.Spec, "ManicTime.Plugin.ExchangeCalendar.Name", () => ct.GetTranslation("ManicTime.Plugin.ExchangeCalendar.Name")).WithAllowMultipleInstances(allowMultipleInstances: true);
+			TimelineType timelineType = new TimelineType(pluginContext.Spec, "ManicTime.Plugin.ExchangeCalendar.Name", () => _translator.GetTranslation(ExchangeCalendarPluginNameTranslationKey)).WithAllowMultipleInstances(allowMultipleInstances: true);
 			timelineTypeRegistry.RegisterTimeline(timelineType);
 			// Each call to the factory makes a new timeline, but all of them share the one
 			// timelineType captured here. This fits WithAllowMultipleInstances, which lets several
@@ -51,7 +49,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 			// The method group defers the lookup, so each wizard opening gets its view model from
 			// the locator at that time.
 			sourceTypeRegistry.RegisterAddTimelineViewModelFactory("ManicTime.Plugin.ExchangeCalendar.Name", serviceLocator.GetInstance<AddExchangeCalendarSourceTimelineViewModel>);
-			sourceTypeRegistry.RegisterSourceType(new SourceType("ManicTime.Plugin.ExchangeCalendar.Name", () => ct.GetTranslation("ManicTime.Plugin.ExchangeCalendar.Name"), supportsMultipleSources: true).WithHelpTopic(WebTopics.HelpAddExchangeTimeline).WithIcon32Path("ExchangeCalendar/Resources/exchange-logo-32.png").WithGetDescription(() => translator.GetTranslation("ManicTime.Plugin.ExchangeCalendar.WizardExplanation")));
+			sourceTypeRegistry.RegisterSourceType(new SourceType("ManicTime.Plugin.ExchangeCalendar.Name", () => _translator.GetTranslation(ExchangeCalendarPluginNameTranslationKey), supportsMultipleSources: true).WithHelpTopic(WebTopics.HelpAddExchangeTimeline).WithIcon32Path("ExchangeCalendar/Resources/exchange-logo-32.png").WithGetDescription(() => translator.GetTranslation("ManicTime.Plugin.ExchangeCalendar.WizardExplanation")));
 			sourceTypeRegistry.RegisterActivityFetcher("ManicTime.Plugin.ExchangeCalendar.Name", objectBuilder.Build<ExchangeCalendarActivityFetcher>());
 		}
 	}
