@@ -20,13 +20,13 @@ namespace ClientPlugins.Timelines.ExchangeCalendar;
 public class Office365CalendarService
 {
     private readonly Office365Authentication _office365Authentication;
-    private readonly Office365Credentials _login;
+    private readonly Office365Credentials _credentials;
     private readonly TimelinesMessageClient _timelinesMessageClient;
     private readonly DataAccessApi _dataAccessApi;
 
-    public Office365CalendarService(Office365Credentials globCredentials, Office365Authentication authentication, TimelinesMessageClient timelinesMessageClient, DataAccessApi dataAccessApi)
+    public Office365CalendarService(Office365Credentials credentials, Office365Authentication authentication, TimelinesMessageClient timelinesMessageClient, DataAccessApi dataAccessApi)
     {
-        _login = globCredentials;
+        _credentials = credentials;
         _office365Authentication = authentication;
         _timelinesMessageClient = timelinesMessageClient;
         _dataAccessApi = dataAccessApi;
@@ -39,7 +39,7 @@ public class Office365CalendarService
         // the token it had at that point.
         await RefreshTokenIfNeeded(timeline).ConfigureAwait(false);
         
-        var calendars = await _dataAccessApi.GetCalendars(_login.AccessToken).ConfigureAwait(false);
+        var calendars = await _dataAccessApi.GetCalendars(_credentials.AccessToken).ConfigureAwait(false);
 
         var calendarIds = timeline?.SelectedCalendars;
         
@@ -60,7 +60,7 @@ public class Office365CalendarService
 
         async IAsyncEnumerable<CalendarItem> GetCalendarItems(string calendarId, System.DateTime itemsFrom, System.DateTime itemsTo)
         {
-            await foreach (var calendarItem in _dataAccessApi.GetCalendarItemsForCalendar(_login.AccessToken, calendarId, itemsFrom, itemsTo).ConfigureAwait(false))
+            await foreach (var calendarItem in _dataAccessApi.GetCalendarItemsForCalendar(_credentials.AccessToken, calendarId, itemsFrom, itemsTo).ConfigureAwait(false))
             {
                 yield return calendarItem;
             }
@@ -71,7 +71,7 @@ public class Office365CalendarService
     {
         await RefreshTokenIfNeeded(timeline).ConfigureAwait(false);
 
-        var calendars = await _dataAccessApi.GetCalendars(_login.AccessToken).ConfigureAwait(false);
+        var calendars = await _dataAccessApi.GetCalendars(_credentials.AccessToken).ConfigureAwait(false);
 
         return calendars;
     }
@@ -99,7 +99,7 @@ public class Office365CalendarService
     {
         await RefreshTokenIfNeeded(timeline).ConfigureAwait(false);
 
-        var timeZoneSetting = await _dataAccessApi.GetCalendarTimeZoneSetting(_login.AccessToken).ConfigureAwait(false);
+        var timeZoneSetting = await _dataAccessApi.GetCalendarTimeZoneSetting(_credentials.AccessToken).ConfigureAwait(false);
 
         return timeZoneSetting;
     }
@@ -129,10 +129,10 @@ public class Office365CalendarService
 
         // Renews when the token expires within five minutes, e.g. valid until 10:04 and now 10:00
         // triggers renewal.
-        if (_login.ValidUntilUtc < DateTime.UtcNow + tokenExpiringIn)
+        if (_credentials.ValidUntilUtc < DateTime.UtcNow + tokenExpiringIn)
         {
             // With no token cache to refresh from, interactive sign-in is the only route.
-            if (_login.SerializedTokenCache is null)
+            if (_credentials.SerializedTokenCache is null)
             {
                 await _office365Authentication.AuthenticateAsync(cancellationToken).ConfigureAwait(false);
             }
@@ -148,11 +148,11 @@ public class Office365CalendarService
 
     private void SaveSelectedTimelineTokens(ExchangeCalendarTimeline item)
     {
-        item.AccessToken = _login.AccessToken;
-        item.ValidUntilUtc = SharedDateTimeHelper.FormatIso8601(_login.ValidUntilUtc);
+        item.AccessToken = _credentials.AccessToken;
+        item.ValidUntilUtc = SharedDateTimeHelper.FormatIso8601(_credentials.ValidUntilUtc);
         // The token cache is stored with each byte widened to an int.
-        item.SerializedTokenCache = _login.SerializedTokenCache.Select(x => (int)x).ToArray();
-        item.SerializedTokenCacheFormat = _login.SerializedTokenCacheFormat;
+        item.SerializedTokenCache = _credentials.SerializedTokenCache.Select(x => (int)x).ToArray();
+        item.SerializedTokenCacheFormat = _credentials.SerializedTokenCacheFormat;
 
         // Blocks until the save finishes, and cannot be cancelled, because the returned timestamp
         // is needed on the item.
