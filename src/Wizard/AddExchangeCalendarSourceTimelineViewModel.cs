@@ -381,10 +381,10 @@ public class AddExchangeCalendarSourceTimelineViewModel : WizardModel<TimelineEd
 
     private bool SaveTimelineWithWpfDispatcher()
     {
-        return Application.Current.Dispatcher.Invoke(SaveTimelineWithBackgroundThread);
+        return Application.Current.Dispatcher.Invoke(SaveTimelineOnUiThread);
     }
 
-    private bool SaveTimelineWithBackgroundThread()
+    private bool SaveTimelineOnUiThread()
     {            
         // An empty or non-integer interval is reset to "30" here, before SaveTimeline calls
         // int.Parse. Otherwise that parse would throw, and the catch would report it as an
@@ -401,7 +401,7 @@ public class AddExchangeCalendarSourceTimelineViewModel : WizardModel<TimelineEd
 
         // The connection status panel is shown only when the failure was not the "no calendars
         // selected" case, because that case already has its own message.
-        ConnectionStatusVisible = NoCalendarsSelectedMessageVisible ? false : true;
+        ConnectionStatusVisible = !NoCalendarsSelectedMessageVisible;
 
         return false;
     }
