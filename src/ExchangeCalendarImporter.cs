@@ -140,24 +140,24 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             return result.ToArray();
         }
 
-        private static Group GroupWithAccessToken(this Group Group)
+        private static Group GroupWithAccessToken(this Group group)
         {
-            Group.DisplayName = "Office 365";
-            Group.DisplayKey = Group.DisplayName;
-            Group.Color = ColorHelper.RgbValuesToColor(27, 160, 225);
-            Group.SourceId = Group.DisplayName;
-            return Group;
+            group.DisplayName = "Office 365";
+            group.DisplayKey = group.DisplayName;
+            group.Color = Office365DefaultCalendarColor.Get();
+            group.SourceId = group.DisplayName;
+            return group;
         }
 
-        private static Group GroupWithUsername(this Group Group, string name, string? color)
+        private static Group GroupWithUsername(this Group group, string name, string? color)
         {
-            Group.DisplayName = name;
-            Group.DisplayKey = Group.DisplayName;
+            group.DisplayName = name;
+            group.DisplayKey = group.DisplayName;
             // If the calendar has no colour, it falls back to the same blue used by the default
             // groups.
-            Group.Color = color is not null ? ColorHelper.ToRgb(color) : ColorHelper.RgbValuesToColor(27, 160, 225);
-            Group.SourceId = name;
-            return Group;
+            group.Color = color is not null ? ColorHelper.ToRgb(color) : Office365DefaultCalendarColor.Get();
+            group.SourceId = name;
+            return group;
         }
 
         /// <summary>
@@ -170,7 +170,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 
             group.DisplayName = "Exchange Calendar";
             group.DisplayKey = group.DisplayName;
-            group.Color = ColorHelper.RgbValuesToColor(27, 160, 225);
+            group.Color = Office365DefaultCalendarColor.Get();
             group.SourceId = "Exchange Calendar";
             foreach (CalendarItemType item in items)
             {
